@@ -69,10 +69,11 @@ internal class Program
         }
         foreach (var child in (native["SubPrograms"] as JArray ?? new JArray()).OfType<JObject>())
         {
-            // A sub-program is matched by id, or by name when the ids differ, so one with a
+            // A sub-program is matched by id, or by name when no id matches, so one with a
             // changed id can still pair up by name. Matched pairs are merged recursively, which
             // carries defaults down through nested sub-programs.
-            var mapped = (source["subPrograms"] as JArray)?.OfType<JObject>().FirstOrDefault(v => (string?)v["id"] == (string?)child["Id"] || (string?)v["name"] == (string?)child["Name"]);
+            var subPrograms = (source["subPrograms"] as JArray)?.OfType<JObject>();
+            var mapped = subPrograms?.FirstOrDefault(v => (string?)v["id"] == (string?)child["Id"]) ?? subPrograms?.FirstOrDefault(v => (string?)v["name"] == (string?)child["Name"]);
             if (mapped != null) Merge(child, mapped);
         }
     }

@@ -52,7 +52,7 @@ public class Tests
             """);
         var source = JObject.Parse("""
             {"variables":[{"key":"a"},{"key":"a"},{"key":"b","default":0}],
-             "subPrograms":[{"id":"old","name":"Sub","subPrograms":[{"id":"d","variables":[{"key":"c"}]}]}]}
+             "subPrograms":[{"id":"old","name":"Sub","subPrograms":[{"id":"x"},{"id":"d","variables":[{"key":"c"}]}]}]}
             """);
         Program.Merge(native, source);
         Assert.Equal("[2,null,0,3]", new JArray(source.SelectTokens("$..variables[*]").Select(v => v["default"])).ToString(Newtonsoft.Json.Formatting.None));
