@@ -43,15 +43,15 @@ internal class Program
     internal static void Run(string input)
     {
         var roundTripNative = JObject.Parse(input);
-        var sourceJson = ProgramSourceCodec.Encode(JObject.Parse(ProgramDataJsonCodec.FromNativeBody(roundTripNative, (StepRunnerCatalog?)null)));
-        var decoded = (JObject)ProgramSourceYamlParser.Parse(sourceJson);
+        var sourceYaml = ProgramSourceCodec.Encode(JObject.Parse(ProgramDataJsonCodec.FromNativeBody(roundTripNative, (StepRunnerCatalog?)null)));
+        var decoded = (JObject)ProgramSourceYamlParser.Parse(sourceYaml);
         // The merge happens before the YAML is emitted again, so that defaults appear in the
         // source output.
         Merge(roundTripNative, decoded);
-        sourceJson = ProgramSourceYamlEmitter.Emit(decoded);
-        var source = ProgramSourceCodec.Decode(sourceJson).ToString();
+        sourceYaml = ProgramSourceYamlEmitter.Emit(decoded);
+        var source = ProgramSourceCodec.Decode(sourceYaml).ToString();
         var roundTrip = ProgramDataJsonCodec.ToNativeBody(source, true);
-        Console.Write(new JObject { ["source"] = sourceJson, ["roundTrip"] = roundTrip }.ToString(Formatting.None));
+        Console.Write(new JObject { ["source"] = sourceYaml, ["roundTrip"] = roundTrip }.ToString(Formatting.None));
     }
 
     internal static void Merge(JObject native, JObject source)
